@@ -17,7 +17,7 @@ using Xunit;
 public sealed class LauncherTests : IDisposable
 {
     private static readonly Type Launcher = Assembly.Load("JogarFurias").GetType("JogarFurias", true);
-    private static readonly string Things = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
+    private static readonly string DataFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
     private readonly string[] savedHashes = (string[])Array("Hashes").Clone();
     private readonly string savedOlder = Array("OlderStoreHashes")[1];
     private readonly string temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
@@ -26,7 +26,7 @@ public sealed class LauncherTests : IDisposable
     {
         savedHashes.CopyTo(Array("Hashes"), 0);
         Array("OlderStoreHashes")[1] = savedOlder;
-        if (Directory.Exists(Things)) Directory.Delete(Things, true);
+        if (Directory.Exists(DataFolder)) Directory.Delete(DataFolder, true);
         Directory.Delete(temp, true);
     }
 
@@ -80,7 +80,7 @@ public sealed class LauncherTests : IDisposable
     public void PrepareImportsVerifiedCopies()
     {
         string source = MakeSource();
-        string installed = Path.Combine(Things, "things", "860");
+        string installed = Path.Combine(DataFolder, "things", "860");
         Directory.CreateDirectory(installed);
         File.WriteAllText(Path.Combine(installed, "Tibia.spr"), "older sprites");
 
@@ -96,10 +96,10 @@ public sealed class LauncherTests : IDisposable
         string source = MakeSource();
         File.WriteAllText(Path.Combine(source, "Tibia.spr"), "changed");
         Assert.Equal(2, Main("--preparar", source));
-        Assert.False(Directory.Exists(Things));
+        Assert.False(Directory.Exists(DataFolder));
 
         // Installed files that already pass leave the wrong source unread.
-        string installed = Directory.CreateDirectory(Path.Combine(Things, "things", "860")).FullName;
+        string installed = Directory.CreateDirectory(Path.Combine(DataFolder, "things", "860")).FullName;
         foreach (string name in new[] { "Tibia.dat", "Tibia.spr" }) File.Copy(Path.Combine(source, name), Path.Combine(installed, name));
         Array("Hashes")[1] = Sha(Path.Combine(installed, "Tibia.spr"));
         Assert.Equal(0, Main("--preparar", Path.Combine(temp, "missing")));
