@@ -2,11 +2,6 @@
  * Brand constants: the launcher builds executable names from Name, titles error dialogs with
  * DisplayName and finds its default source folder under DataFolder.
  */
-using System.ComponentModel;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
 internal static class BrandInfo
 {
     public const string Name = "Renvalin";
