@@ -249,10 +249,10 @@ internal static class JogarFurias
             {
                 // Short pause after the window appears, before its attributes are set.
                 System.Threading.Thread.Sleep(250);
-                int immersive = 0, nativeBorder = 0xffffff, zero = 0;
-                DwmSetWindowAttribute(window, 20, ref immersive, 4); // Light title bar.
-                DwmSetWindowAttribute(window, 35, ref nativeBorder, 4); // White caption.
-                DwmSetWindowAttribute(window, 36, ref zero, 4); // Black caption text.
+                int darkMode = 0, captionColor = 0xffffff, textColor = 0;
+                DwmSetWindowAttribute(window, 20, ref darkMode, 4); // Light title bar.
+                DwmSetWindowAttribute(window, 35, ref captionColor, 4); // White caption.
+                DwmSetWindowAttribute(window, 36, ref textColor, 4); // Black caption text.
                 break;
             }
             System.Threading.Thread.Sleep(100);
